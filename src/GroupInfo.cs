@@ -1,6 +1,4 @@
 using Crestron.SimplSharp;
-using Crestron.SimplSharpPro;
-using Crestron.SimplSharpPro.UI;
 
 namespace VelteRia
 {

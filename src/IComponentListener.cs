@@ -19,7 +19,7 @@ namespace VelteRia
 		/// Queues the supplied Request object for eventual transport over the system's communication transport.
 		/// </summary>
 		/// <param name="request"></param>
-		void Enqueue(Models.Request request);
+		void Enqueue(Request request);
 
 		/// <summary>
 		/// Queues the supplied Request object for eventual transport over the system's communication transport.
@@ -29,7 +29,7 @@ namespace VelteRia
 		/// </summary>
 		/// <param name="request"></param>
 		/// <param name="priority"></param>
-		void Enqueue(Models.Request request, ushort priority);
+		void Enqueue(Request request, ushort priority);
 
 		/// <summary>
 		/// Prints a debug message (if debug is enabled)

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using Crestron.SimplSharp;
-using VelteRia.Models;
 
 namespace VelteRia
 {
