@@ -70,7 +70,18 @@ namespace Example
 				TcpClient line = new TcpClient();
 				line.Connect(IPAddress.Loopback, int.Parse(args[1]));
 				NetworkStream stream = line.GetStream();
-				processor.OnToDevice += (s, e) => { byte[] data = Encoding.Latin1.GetBytes(e.Payload); stream.Write(data, 0, data.Length); };
+				processor.OnToDevice += (s, e) =>
+				{
+					// Like a serial port, a closed line takes what is sent and delivers nothing.
+					try
+					{
+						byte[] data = Encoding.Latin1.GetBytes(e.Payload);
+						stream.Write(data, 0, data.Length);
+					}
+					catch (System.IO.IOException)
+					{
+					}
+				};
 				new Thread(() =>
 				{
 					byte[] buffer = new byte[2048];
