@@ -82,6 +82,8 @@ namespace Example
 					{
 					}
 				};
+				// Configured before the line is read, so that the login prompt finds the transport.
+				processor.ConfigureRS232(PROCESSOR_ID, user, pass);
 				new Thread(() =>
 				{
 					byte[] buffer = new byte[2048];
@@ -96,7 +98,6 @@ namespace Example
 					}
 					Console.WriteLine("serial line closed");
 				}) { IsBackground = true }.Start();
-				processor.ConfigureRS232(PROCESSOR_ID, user, pass);
 			}
 			else
 			{

@@ -83,6 +83,8 @@ namespace Tests
 			line.Connect(IPAddress.Loopback, Data.serialPort);
 			NetworkStream stream = line.GetStream();
 			Serial.OnToDevice += (s, e) => stream.Write(Encoding.Latin1.GetBytes(e.Payload));
+			// Configured before the line is read, so that the login prompt finds the transport.
+			Serial.ConfigureRS232(2, Data.user, Data.password);
 			new Thread(() =>
 			{
 				byte[] buffer = new byte[2048];
@@ -96,7 +98,6 @@ namespace Tests
 				{
 				}
 			}) { IsBackground = true }.Start();
-			Serial.ConfigureRS232(2, Data.user, Data.password);
 
 			WaitFor(() => Of(A1).Ready == 1 && Of(B2).Ready == 1 && Of(Group).Ready == 1 && Of(Limited).Ready == 1 && Of(SerialC3).Ready == 1, 20000);
 		}
