@@ -148,9 +148,8 @@ namespace VelteRia
                         myTCPClient.SendData(data, data.Length);
                     }
 
-                    // Deletes from the start of the buffer through the end of the command, so any
-                    // bytes before the IAC are dropped too.
-                    this.buffer.Delete(0, index + 3);
+                    // Deletes the command alone, so the text around it stays.
+                    this.buffer.Delete(index, index + 3);
                 }
 
                 buffer.DeleteAll(0);
@@ -177,7 +176,9 @@ namespace VelteRia
                 else if (buffer.Length() > 0)
                 {
                     string jsonStr = buffer.ToString();
-                    if (JsonHelper.IsValidJson(jsonStr))
+                    // Text that ends a line is passed on too, as it may hold several replies or
+                    // other lines, which the listener reads one by one.
+                    if (JsonHelper.IsValidJson(jsonStr) || jsonStr.EndsWith("\n"))
                     {
                         this.OnDataReceived(jsonStr, jsonStr.Length);
                         buffer.Clear();

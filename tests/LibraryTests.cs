@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using VelteRia;
 using Xunit;
@@ -80,6 +84,37 @@ namespace Tests
 
 			Assert.Equal(new[] { "admin\r", "shades\r" }, toDevice);
 			Assert.Equal(new[] { "{\"id\":1,\"result\":20}\r" }, received);
+		}
+	}
+
+	public class TelnetTransportTests : ITCPTransportListener
+	{
+		private readonly List<string> received = new List<string>();
+
+		void ITransportListener.DataReceived(string msg, int length) { lock (received) received.Add(msg); }
+		void ITCPTransportListener.ConnectStatusChange(bool state) { }
+		void ITCPTransportListener.ErrorChange(string error) { }
+
+		[Fact]
+		public void RepliesThatShareAReadOrFollowOtherTextArePassedOn()
+		{
+			// A loopback address of its own, as the gateway stand-in holds port 23 on 127.0.0.1.
+			TcpListener server = new TcpListener(IPAddress.Parse("127.0.0.2"), 23);
+			server.Start();
+			TelnetTransportComm transport = new TelnetTransportComm();
+			transport.Configure(this, "admin", "shades");
+			transport.SetIPAddress("127.0.0.2");
+			transport.Connect();
+			using (Socket socket = server.AcceptSocket())
+			{
+				socket.Send(Encoding.Latin1.GetBytes("{\"id\":1,\"result\":20}\r\n{\"id\":2,\"result\":30}\r\nNotice\r\n"));
+				Thread.Sleep(200);
+				socket.Send(Encoding.Latin1.GetBytes("{\"id\":3,\"result\":40}\r\n"));
+				GatewayFixture.WaitFor(() => { lock (received) return string.Concat(received).Contains("\"id\":3"); }, 3000);
+			}
+			transport.Disconnect();
+			server.Stop();
+			Assert.Contains("\"id\":2", string.Concat(received));
 		}
 	}
 }

@@ -194,6 +194,14 @@ namespace Tests
 		public void GroupMovesItsMembersAndReportsItsFeedbackMotor()
 		{
 			MoveAndSee(f.Group, () => f.Group.MoveTo(15), 15);
+			// Ping and info address the group, so no failed reply forces the position to 0.
+			f.Group.StatusPing();
+			f.Group.StatusInfo();
+			f.Group.StatusPing();
+			Recorder recorder = new Recorder();
+			f.Telnet.Enqueue(Builder.GetRequest(recorder, ParamMap.TARGET, "A1", SystemMap.UAI, InterfaceMap.STATUS, MethodMap.PING));
+			GatewayFixture.WaitFor(() => recorder.Count == 1);
+			Assert.Equal(15, f.Of(f.Group).Position);
 			MoveAndSee(f.B2, f.B2.StatusPosition, 15);
 			MoveAndSee(f.A1, f.A1.StatusPosition, 15);
 		}

@@ -26,8 +26,8 @@ namespace VelteRia.Components
 		{
 			this.listener = null;
 
-			// TARGET addresses the single motor by deviceID; any other type makes the move
-			// commands address groupID instead.
+			// TARGET addresses the single motor by deviceID; any other type makes the moves, ping
+			// and info address groupID instead.
 			this.type = ParamMap.TARGET;
 			this.deviceID = string.Empty;
 			this.groupID = string.Empty;
@@ -61,13 +61,13 @@ namespace VelteRia.Components
 		{
 			// Status requests go in at priority 1 and move commands at priority 0, so a status
 			// request and a move are never queued at the same priority.
-			Request request = Builder.GetRequest(this, this.type, this.deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.PING);
+			Request request = Builder.GetRequest(this, this.type, this.type == ParamMap.TARGET ? this.deviceID : this.groupID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.PING);
 			this.Enqueue(request, 1);
 		}
 
 		public void StatusInfo()
 		{
-			Request request = Builder.GetRequest(this, this.type, this.deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.INFO);
+			Request request = Builder.GetRequest(this, this.type, this.type == ParamMap.TARGET ? this.deviceID : this.groupID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.INFO);
 			this.Enqueue(request, 1);
 		}
 
@@ -364,6 +364,9 @@ namespace VelteRia.Components
 		}
 
 		public override void Dispose()
-		{ }
+		{
+			this.StopPollTimer();
+			ComponentUtil.Unregister(this);
+		}
 	}
 }

@@ -35,21 +35,21 @@ namespace VelteRia.Components {
 		}
 
 		public void StatusPing() {
-			Request request = Builder.GetRequest(this, type, deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.PING);
+			Request request = Builder.GetRequest(this, type, (type == ParamMap.TARGET) ? deviceID : groupID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.PING);
 			// Status queries go at priority 1 and moves at priority 0, so the two kinds queue
 			// apart.
 			Enqueue(request, 1);
 		}
 
 		public void StatusInfo() {
-			Request request = Builder.GetRequest(this, type, deviceID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.INFO);
+			Request request = Builder.GetRequest(this, type, (type == ParamMap.TARGET) ? deviceID : groupID, SystemMap.UAI, InterfaceMap.STATUS, MethodMap.INFO);
 			Enqueue(request, 1);
 		}
 
 		public void MoveUp() {
 			if (IsInitialized()) {
-				// For TARGET the device ID is used and for any other kind the group ID, whereas
-				// the status queries always send deviceID.
+				// For TARGET the device ID is used and for any other kind the group ID, as in the
+				// status queries.
 				string id = (type == ParamMap.TARGET) ? deviceID : groupID;
 				Request request = Builder.GetRequest(this, type, id, SystemMap.UAI, InterfaceMap.MOVE, MethodMap.UP, new List<Parameter> {
 					new SeqParameter(seqID)
@@ -188,6 +188,7 @@ namespace VelteRia.Components {
 		}
 
 		public override void Dispose() {
+			ComponentUtil.Unregister(this);
 		}
 	}
 }

@@ -109,17 +109,22 @@ namespace Gateway
 				switch (method)
 				{
 					case "sdn.status.ping":
-						if (targetID == null)
+						if (targetID == null && groupID == null)
 							result = new JArray(data.motors.Select(x => x.id));
+						else if (group != null)
+							result = new JArray(group.members);
 						else if (motor != null)
 							result = new JArray(motor.id);
 						else
 							return Error(id, ERROR_UNKNOWN_TARGET);
 						break;
 					case "sdn.status.info":
-						if (motor == null)
+						if (group != null)
+							result = new JObject(new JProperty("name", group.name));
+						else if (motor != null)
+							result = new JObject(new JProperty("name", motor.name), new JProperty("type", motor.type));
+						else
 							return Error(id, ERROR_UNKNOWN_TARGET);
-						result = new JObject(new JProperty("name", motor.name), new JProperty("type", motor.type));
 						break;
 					case "sdn.status.position":
 						if (motor == null)
