@@ -137,7 +137,7 @@ namespace VelteRia
 		private static void StartDebounceTimer()
 		{
 			if (debounceTimer == null)
-				debounceTimer = new CTimer(OnDebounceTimerElasped, 5000);
+				debounceTimer = new CTimer(OnDebounceTimerElapsed, 5000);
 		}
 
 		private static void StopDebounceTimer()
@@ -159,7 +159,7 @@ namespace VelteRia
 		/// <summary>
 		/// The timer is not cleared after it fires, so a later registration stops and recreates it.
 		/// </summary>
-		private static void OnDebounceTimerElasped(object sender)
+		private static void OnDebounceTimerElapsed(object sender)
 		{
 			if (OnRegistrationFinished != null)
 				OnRegistrationFinished(null, null);

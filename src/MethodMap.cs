@@ -66,7 +66,7 @@ namespace VelteRia
 
 
         /// <summary>
-        /// Private, so the static fields below are the only entries ever registered.
+        /// Private, so the static fields above are the only entries ever registered.
         /// </summary>
         private MethodMap(int index, string cmd)
         {

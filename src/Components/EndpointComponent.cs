@@ -311,16 +311,16 @@ namespace VelteRia.Components
 				StandardResponse standardResponse = (StandardResponse)response;
 				// The result must be decimal text; a parse failure or a non-StandardResponse is
 				// swallowed and leaves the position unchanged.
-				ushort hex = ushort.Parse(standardResponse.result);
+				ushort newPosition = ushort.Parse(standardResponse.result);
 				// The reported value is turned back into the caller's scale, so 70 from the
 				// gateway is stored as 30.
-				hex = (ushort)(100 - hex);
+				newPosition = (ushort)(100 - newPosition);
 
 				// Listeners are notified only when the value changes or arrives for the first
 				// time.
-				if (this.position != hex || this.position == null)
+				if (this.position != newPosition || this.position == null)
 				{
-					this.position = hex;
+					this.position = newPosition;
 					this.Refresh();
 				}
 			}
@@ -331,12 +331,12 @@ namespace VelteRia.Components
 		{
 			try
 			{
-				ushort hex = response.@params.position;
-				hex = (ushort)(100 - hex);
+				ushort newPosition = response.@params.position;
+				newPosition = (ushort)(100 - newPosition);
 
-				if (this.position != hex || this.position == null)
+				if (this.position != newPosition || this.position == null)
 				{
-					this.position = hex;
+					this.position = newPosition;
 					this.Refresh();
 				}
 			}
