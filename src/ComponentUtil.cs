@@ -26,9 +26,7 @@ namespace VelteRia
 		{
 			componentID = 0;
 			seqID = 0;
-			components = null;
 
-			reglock = null;
 			debounceTimer = null;
 			reglock = new CCriticalSection();
 			components = new List<Component>();

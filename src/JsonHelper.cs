@@ -20,7 +20,7 @@ namespace VelteRia
                 {
                     try
                     {
-                        var obj = Newtonsoft.Json.Linq.JToken.Parse(strInput);
+                        Newtonsoft.Json.Linq.JToken.Parse(strInput);
                         return true;
                     }
                     catch
